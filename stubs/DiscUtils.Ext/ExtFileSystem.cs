@@ -32,6 +32,7 @@ namespace DiscUtils.Ext
         private readonly uint _inodesPerGroup;
         private readonly int _inodeSize;
         private readonly long[] _inodeTables;
+        private readonly Dictionary<uint, Dictionary<string, uint>> _directories = new Dictionary<uint, Dictionary<string, uint>>();
 
         /// <summary>
         /// Throws InvalidDataException when the superblock at byte 1024 lacks the ext magic.
@@ -120,13 +121,16 @@ namespace DiscUtils.Ext
         }
 
         /// <summary>
-        /// Names and inode numbers of a folder's entries, read linearly; entries with inode 0,
-        /// such as hashed-index nodes and checksum tails, and "." and ".." are left out.
+        /// Names and inode numbers of a folder's entries, read linearly once and kept, since every
+        /// path lookup passes through its folders; entries with inode 0, such as hashed-index
+        /// nodes and checksum tails, and "." and ".." are left out.
         /// </summary>
         private Dictionary<string, uint> ReadDirectory(uint inode)
         {
+            Dictionary<string, uint> entries;
+            if (_directories.TryGetValue(inode, out entries)) return entries;
             byte[] data = ReadContent(ReadInode(inode));
-            var entries = new Dictionary<string, uint>();
+            entries = new Dictionary<string, uint>();
             int recordLength;
             for (int at = 0; at + 8 <= data.Length; at += recordLength)
             {
@@ -136,6 +140,7 @@ namespace DiscUtils.Ext
                 string name = System.Text.Encoding.UTF8.GetString(data, at + 8, data[at + 6]);
                 if (child != 0 && name != "." && name != "..") entries[name] = child;
             }
+            _directories[inode] = entries;
             return entries;
         }
 
