@@ -91,8 +91,10 @@ namespace DupeCat.Core
         private static JoinOperation BuildHardlinkOp(FileEntry canonical, FileEntry dup, string destination)
         {
             // The link target is the canonical file's name under destination; Execute replaces it
-            // with the move's actual path when a move was made.
-            string linkPath = Path.Combine(destination, canonical.FileName);
+            // with the move's actual path when a move was made. With no destination nothing is
+            // moved, so the link points at the canonical file where it is.
+            string linkPath = string.IsNullOrEmpty(destination) ? canonical.FullPath
+                : Path.Combine(destination, canonical.FileName);
             return new JoinOperation { SourcePath = dup.FullPath, DestPath = linkPath, OperationTag = "HARDLINK" };
         }
 

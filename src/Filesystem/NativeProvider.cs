@@ -56,15 +56,19 @@ namespace DupeCat.Filesystem
 
                 if (fileEnum != null)
                 {
-                    while (true)
+                    // finally releases the listing also when the caller stops early or throws.
+                    try
                     {
-                        bool next;
-                        try { next = fileEnum.MoveNext(); } catch { break; }
-                        if (!next) break;
-                        var entry = BuildEntry(fileEnum.Current, options);
-                        if (entry != null) yield return entry;
+                        while (true)
+                        {
+                            bool next;
+                            try { next = fileEnum.MoveNext(); } catch { break; }
+                            if (!next) break;
+                            var entry = BuildEntry(fileEnum.Current, options);
+                            if (entry != null) yield return entry;
+                        }
                     }
-                    fileEnum.Dispose();
+                    finally { fileEnum.Dispose(); }
                 }
 
                 IEnumerator<string> dirEnum = null;

@@ -83,6 +83,20 @@ namespace DupeCat.Tests
         }
 
         [Fact]
+        public void MoveAndHardlinkWithNoDestinationLinksTheDuplicatesToTheCanonicalInPlace()
+        {
+            foreach (string destination in new[] { null, "" })
+            {
+                using var dir = new TempDir();
+                string keep = dir.Write("keep.txt", "same"), dup = dir.Write("a/dup.txt", "same");
+
+                Assert.True(Run(JoinMode.MoveAndHardlink, destination, keep, dup).Single().Success);
+                File.WriteAllText(dup, "changed");
+                Assert.Equal("changed", File.ReadAllText(keep));
+            }
+        }
+
+        [Fact]
         public void ADryRunPlansEverythingAndTouchesNothing()
         {
             using var dir = new TempDir();
