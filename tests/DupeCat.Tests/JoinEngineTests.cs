@@ -53,14 +53,17 @@ namespace DupeCat.Tests
         }
 
         [Fact]
-        public void InPlaceHardlinkLeavesTheDuplicateLinkedToTheCanonical()
+        public void InPlaceHardlinkOrMoveAndHardlinkWithNoDestinationLinksTheDuplicateToTheCanonical()
         {
-            using var dir = new TempDir();
-            string keep = dir.Write("keep.txt", "same"), dup = dir.Write("dup.txt", "same");
+            foreach (var (mode, destination) in new[] { (JoinMode.InPlaceHardlink, (string)null), (JoinMode.MoveAndHardlink, null), (JoinMode.MoveAndHardlink, "") })
+            {
+                using var dir = new TempDir();
+                string keep = dir.Write("keep.txt", "same"), dup = dir.Write("a/dup.txt", "same");
 
-            Assert.True(Run(JoinMode.InPlaceHardlink, null, keep, dup).Single().Success);
-            File.WriteAllText(dup, "changed");
-            Assert.Equal("changed", File.ReadAllText(keep));
+                Assert.True(Run(mode, destination, keep, dup).Single().Success, mode + " to '" + destination + "'");
+                File.WriteAllText(dup, "changed");
+                Assert.Equal("changed", File.ReadAllText(keep));
+            }
         }
 
         [Fact]
@@ -80,20 +83,6 @@ namespace DupeCat.Tests
             File.WriteAllText(moved, "changed");
             Assert.Equal("changed", File.ReadAllText(dup1));
             Assert.Equal("changed", File.ReadAllText(dup2));
-        }
-
-        [Fact]
-        public void MoveAndHardlinkWithNoDestinationLinksTheDuplicatesToTheCanonicalInPlace()
-        {
-            foreach (string destination in new[] { null, "" })
-            {
-                using var dir = new TempDir();
-                string keep = dir.Write("keep.txt", "same"), dup = dir.Write("a/dup.txt", "same");
-
-                Assert.True(Run(JoinMode.MoveAndHardlink, destination, keep, dup).Single().Success);
-                File.WriteAllText(dup, "changed");
-                Assert.Equal("changed", File.ReadAllText(keep));
-            }
         }
 
         [Fact]
