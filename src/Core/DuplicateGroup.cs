@@ -45,7 +45,7 @@ namespace DupeCat.Core
             {
                 // Every copy beyond one is waste: three 1,000-byte files give 1000 * 2 = 2,000,
                 // and Max keeps an empty group at 0.
-                return FileSize * Math.Max(0, (Count) - 1);
+                return FileSize * Math.Max(0, Count - 1);
             }
         }
 
